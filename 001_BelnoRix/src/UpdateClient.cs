@@ -44,7 +44,7 @@ namespace BelnoRix
         private WebClient updateClient;
         private Queue<NewFileInfo> updateQueue = new Queue<NewFileInfo>();
         private XmlDocument updateXML = new XmlDocument();
-        private string defaultPath = "Program\\";
+        private string defaultPath = "Program" + Path.DirectorySeparatorChar;
 
         public enum RST_GetUpdateList
         {
@@ -139,7 +139,7 @@ namespace BelnoRix
             {
                 try
                 {
-                    Directory.CreateDirectory(fullpath.Substring(0, fullpath.LastIndexOf("\\")));
+                    Directory.CreateDirectory(fullpath.Substring(0, fullpath.LastIndexOf(Path.DirectorySeparatorChar)));
                 }
                 catch
                 {

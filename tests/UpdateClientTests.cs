@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using BelnoRix;
+using Xunit;
+using RST = BelnoRix.UpdateClient.RST_GetUpdateList;
+
+namespace Tests
+{
+    // UpdateClient works in the current directory: each test runs in its own temporary folder.
+    public class UpdateClientTests : IDisposable
+    {
+        string oldDir = Directory.GetCurrentDirectory();
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        string updates;
+
+        public UpdateClientTests()
+        {
+            updates = Path.Combine(dir, "updates");
+            Directory.CreateDirectory(Path.Combine(dir, "client"));
+            Directory.SetCurrentDirectory(Path.Combine(dir, "client"));
+        }
+
+        public void Dispose()
+        {
+            Directory.SetCurrentDirectory(oldDir);
+            Directory.Delete(dir, true);
+        }
+
+        void Write(string name, string text)
+        {
+            string path = Path.Combine(updates, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+
+        static string Log(params string[] names)
+        {
+            string xml = "<files>";
+            foreach (string name in names)
+            {
+                xml += $"<file><name>{name}</name><size>5</size><time>2024-05-01 10:00:00</time></file>";
+            }
+            return xml + "</files>";
+        }
+
+        Host Serve(out string url)
+        {
+            int port = Host.FreePort();
+            url = $"http://127.0.0.1:{port}/";
+            Host http = new Host("python3", $"-u -m http.server {port} --bind 127.0.0.1 --directory {updates}");
+            http.WaitFor("Serving");
+            return http;
+        }
+
+        static List<(int, int)> Update(UpdateClient client)
+        {
+            List<(int, int)> calls = new List<(int, int)>();
+            client.StartUpdate((entire, part) => calls.Add((entire, part)));
+            Assert.True(SpinWait.SpinUntil(() => !client.isUpdate, 20000));
+            return calls;
+        }
+
+        [Fact]
+        public void ListsProjectFolders()
+        {
+            Directory.CreateDirectory(Path.Combine(updates, "p1"));
+            Directory.CreateDirectory(Path.Combine(updates, "p2"));
+            int port = Host.FreePort();
+            using Host ftp = new Host("node", $"{Host.Stubs}/ftp-server.js {updates} {port}");
+            ftp.WaitFor("port");
+            string[] list = UpdateClient.GetProjectList($"ftp://127.0.0.1:{port}/");
+            Array.Sort(list);
+            Assert.Equal(new[] { "p1", "p2" }, list);
+            Assert.Null(UpdateClient.GetProjectList($"ftp://127.0.0.1:{Host.FreePort()}/"));
+        }
+
+        [Fact]
+        public void DownloadsWhatDiffers()
+        {
+            Write("proj/a.txt", "hello");
+            Write("proj/sub/b.txt", "world");
+            Write("proj/UpdateLog.xml", Log("a.txt", "sub/b.txt"));
+            using Host http = Serve(out string url);
+            UpdateClient client = new UpdateClient();
+            Assert.Equal(RST.SUCCESS, client.GetUpdateList(url, "proj"));
+            Assert.Equal((100, 100), Update(client)[^1]);
+            Assert.Equal("hello", File.ReadAllText("Program/a.txt"));
+            Assert.Equal("world", File.ReadAllText("Program/sub/b.txt"));
+            Assert.Equal(DateTime.Parse("2024-05-01 10:00:00"), File.GetLastWriteTime("Program/sub/b.txt"));
+
+            client = new UpdateClient();
+            Assert.Equal(RST.SUCCESS, client.GetUpdateList(url, "proj"));
+            Assert.Equal(new[] { (100, 100) }, Update(client));
+
+            File.AppendAllText("Program/a.txt", "!");
+            client = new UpdateClient();
+            client.GetUpdateList(url, "proj");
+            Update(client);
+            Assert.Equal("hello", File.ReadAllText("Program/a.txt"));
+        }
+
+        [Fact]
+        public void FailsOnNetworkAndXmlAndKeepsNamesInProgram()
+        {
+            UpdateClient client = new UpdateClient();
+            Assert.Equal(RST.FAIL_NETWORK, client.GetUpdateList($"http://127.0.0.1:{Host.FreePort()}/", "proj"));
+            Write("bad/UpdateLog.xml", "not xml");
+            Write("out/UpdateLog.xml", Log("../x"));
+            Write("x", "hello");
+            using Host http = Serve(out string url);
+            Assert.Equal(RST.FAIL_XMLFORMAT, client.GetUpdateList(url, "bad"));
+            client = new UpdateClient();
+            Assert.Equal(RST.SUCCESS, client.GetUpdateList(url, "out"));
+            Assert.Equal(new[] { (100, 100) }, Update(client));
+            Assert.False(File.Exists("x"));
+        }
+    }
+}
