@@ -60,7 +60,7 @@ namespace Tests
             process.StandardInput.WriteLine(line);
         }
 
-        // Returns the lines before the first one that holds text; fails after 20 s.
+        // Returns the lines before the first one that holds text; fails when 20 s pass with no line.
         public List<string> WaitFor(string text)
         {
             List<string> before = new List<string>();

@@ -18,8 +18,7 @@ namespace Tests
         public UpdateClientTests()
         {
             updates = Path.Combine(dir, "updates");
-            Directory.CreateDirectory(Path.Combine(dir, "client"));
-            Directory.SetCurrentDirectory(Path.Combine(dir, "client"));
+            Directory.SetCurrentDirectory(Directory.CreateDirectory(Path.Combine(dir, "client")).FullName);
         }
 
         public void Dispose()
