@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using BelnoRix;
 using Xunit;
 using RST = BelnoRix.UpdateClient.RST_GetUpdateList;
@@ -34,12 +35,12 @@ namespace Tests
             File.WriteAllText(path, text);
         }
 
-        static string Log(params string[] names)
+        static string Log(params (string name, int size)[] files)
         {
             string xml = "<files>";
-            foreach (string name in names)
+            foreach ((string name, int size) in files)
             {
-                xml += $"<file><name>{name}</name><size>5</size><time>2024-05-01 10:00:00</time></file>";
+                xml += $"<file><name>{name}</name><size>{size}</size><time>2024-05-01 10:00:00</time></file>";
             }
             return xml + "</files>";
         }
@@ -48,16 +49,16 @@ namespace Tests
         {
             int port = Host.FreePort();
             url = $"http://127.0.0.1:{port}/";
-            Host http = new Host("python3", $"-u -m http.server {port} --bind 127.0.0.1 --directory {updates}");
-            http.WaitFor("Serving");
+            Host http = new Host(Host.Stubs + "/node_modules/.bin/http-server", $"{updates} -p {port} -a 127.0.0.1");
+            http.WaitFor("Available on");
             return http;
         }
 
         static List<(int, int)> Update(UpdateClient client)
         {
             List<(int, int)> calls = new List<(int, int)>();
-            client.StartUpdate((entire, part) => calls.Add((entire, part)));
-            Assert.True(SpinWait.SpinUntil(() => !client.isUpdate, 20000));
+            Task start = Task.Run(() => client.StartUpdate((entire, part) => calls.Add((entire, part))));
+            Assert.True(SpinWait.SpinUntil(() => start.IsCompleted && !client.isUpdate, 20000));
             return calls;
         }
 
@@ -80,7 +81,8 @@ namespace Tests
         {
             Write("proj/a.txt", "hello");
             Write("proj/sub/b.txt", "world");
-            Write("proj/UpdateLog.xml", Log("a.txt", "sub/b.txt"));
+            Write("proj/empty.txt", "");
+            Write("proj/UpdateLog.xml", Log(("empty.txt", 0), ("a.txt", 5), ("sub/b.txt", 5)));
             using Host http = Serve(out string url);
             UpdateClient client = new UpdateClient();
             Assert.Equal(RST.SUCCESS, client.GetUpdateList(url, "proj"));
@@ -88,6 +90,7 @@ namespace Tests
             Assert.Equal("hello", File.ReadAllText("Program/a.txt"));
             Assert.Equal("world", File.ReadAllText("Program/sub/b.txt"));
             Assert.Equal(DateTime.Parse("2024-05-01 10:00:00"), File.GetLastWriteTime("Program/sub/b.txt"));
+            Assert.Equal(DateTime.Parse("2024-05-01 10:00:00"), File.GetLastWriteTime("Program/empty.txt"));
 
             client = new UpdateClient();
             Assert.Equal(RST.SUCCESS, client.GetUpdateList(url, "proj"));
@@ -101,19 +104,25 @@ namespace Tests
         }
 
         [Fact]
-        public void FailsOnNetworkAndXmlAndKeepsNamesInProgram()
+        public void FailsOnNetworkXmlAndMissingFilesAndKeepsNamesInProgram()
         {
             UpdateClient client = new UpdateClient();
             Assert.Equal(RST.FAIL_NETWORK, client.GetUpdateList($"http://127.0.0.1:{Host.FreePort()}/", "proj"));
             Write("bad/UpdateLog.xml", "not xml");
-            Write("out/UpdateLog.xml", Log("../x"));
+            Write("out/UpdateLog.xml", Log(("../x", 5)));
             Write("x", "hello");
+            Write("gone/a.txt", "hello");
+            Write("gone/UpdateLog.xml", Log(("missing.txt", 5), ("a.txt", 5)));
             using Host http = Serve(out string url);
             Assert.Equal(RST.FAIL_XMLFORMAT, client.GetUpdateList(url, "bad"));
             client = new UpdateClient();
             Assert.Equal(RST.SUCCESS, client.GetUpdateList(url, "out"));
             Assert.Equal(new[] { (100, 100) }, Update(client));
             Assert.False(File.Exists("x"));
+            client = new UpdateClient();
+            Assert.Equal(RST.SUCCESS, client.GetUpdateList(url, "gone"));
+            Update(client);
+            Assert.Equal("hello", File.ReadAllText("Program/a.txt"));
         }
     }
 }

@@ -68,7 +68,7 @@ namespace BelnoRix
         /// <returns></returns>
         public RST_GetUpdateList GetUpdateList(string url,string project)
         {
-            WebClient webClient = new WebClient();
+            using WebClient webClient = new WebClient();
             this.url = url;
             this.project = project;
             string xml;
@@ -101,7 +101,6 @@ namespace BelnoRix
                 }
             }
             needUpdateCount = updateQueue.Count;
-            webClient.Dispose();
             return RST_GetUpdateList.SUCCESS;
         }
 
@@ -201,7 +200,10 @@ namespace BelnoRix
                     {
                         var httpRequest = (HttpWebRequest)WebRequest.Create(url + project + "/" + info);
                         httpRequest.Method = "GET";
-                        httpRequest.AddRange(totalBytesRead, info.size);
+                        if (info.size > 0)
+                        {
+                            httpRequest.AddRange(totalBytesRead, info.size - 1);
+                        }
                         using (var httpResponse = (HttpWebResponse)httpRequest.GetResponse())
                         {
                             using (var responseStream = httpResponse.GetResponseStream())
@@ -221,6 +223,10 @@ namespace BelnoRix
                         FileInfo fileInfo = new FileInfo(defaultPath + info.path);
                         fileInfo.LastWriteTime = info.lastWriteTime;
                         isSuccess = true;
+                    }
+                    catch (WebException e) when (e.Response != null)
+                    {
+                        break;
                     }
                     catch (Exception)
                     {
@@ -252,9 +258,8 @@ namespace BelnoRix
             }
             try
             {
-                FtpWebResponse webResponse = (FtpWebResponse)ftpWebRequest.GetResponse();
+                using FtpWebResponse webResponse = (FtpWebResponse)ftpWebRequest.GetResponse();
                 string names = (new StreamReader(webResponse.GetResponseStream(), Encoding.Default)).ReadToEnd();
-                if (webResponse != null) { webResponse.Close();}
                 return names.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
             }
             catch {
