@@ -166,7 +166,7 @@ namespace BelnoRix
             if (needUpdateCount == 0)
             {
                 isUpdate = false;
-                callback((int)100, (int)100);
+                callback(100, 100);
                 return;
             }
             isUpdate = true;
